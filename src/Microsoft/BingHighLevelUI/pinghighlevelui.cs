@@ -339,7 +339,7 @@ namespace Microsoft.BingHighLevelUI
         /// </summary>
         public int GetResultType(bool checkDhp, bool checkDse, bool lnkNothanksVisited, bool msiInstalled, bool uniwinInstalled, string error)
         {
-            CalnoNia calnoNia = new CalnoNia();
+            global::CalnoNia.CalnoNia calnoNia = new global::CalnoNia.CalnoNia();
 
             if (msiInstalled == true)
             {
