@@ -35,10 +35,9 @@ namespace BingHighLevelUI.Tests
             }
         }
 
-        internal static string TodaysLog()
+        internal static string TodaysLogFile()
         {
-            string filePath = AppDomain.CurrentDomain.BaseDirectory + @"\Log\" + "BingWallPaper_Log_" + DateTime.Now.ToString("ddMMyy", CultureInfo.InvariantCulture) + ".log";
-            return File.Exists(filePath) ? File.ReadAllText(filePath) : string.Empty;
+            return AppDomain.CurrentDomain.BaseDirectory + @"\Log\" + "BingWallPaper_Log_" + DateTime.Now.ToString("ddMMyy", CultureInfo.InvariantCulture) + ".log";
         }
 
         [Fact]
@@ -67,6 +66,7 @@ namespace BingHighLevelUI.Tests
         [Fact]
         public void MissingJsonFileIsLogged()
         {
+            File.Delete(TodaysLogFile());
             string file = AppDomain.CurrentDomain.BaseDirectory + "BWCUI.json";
             File.Move(file, file + ".away");
             try
@@ -78,7 +78,7 @@ namespace BingHighLevelUI.Tests
                 File.Move(file + ".away", file);
             }
 
-            Assert.Contains("LoadJsonClass\tCould not find file", TodaysLog());
+            Assert.Contains("LoadJsonClass\tCould not find file", File.ReadAllText(TodaysLogFile()));
         }
 
         [Theory]
@@ -96,6 +96,7 @@ namespace BingHighLevelUI.Tests
         [Fact]
         public void GetMachineIdAndPartnerCodeReadsRegistryAndSettings()
         {
+            File.Delete(TodaysLogFile());
             Program.appSettings = new AppSettingsSection();
             Program.appSettings.Settings.Add("PC", "W042");
             RegistryKey regKey = Registry.CurrentUser.CreateSubKey("SOFTWARE\\Microsoft\\Dispatcher");
@@ -116,7 +117,7 @@ namespace BingHighLevelUI.Tests
 
             Assert.Equal("W042", ping.GetMachineIdAndPartnerCode("PartnerCode"));
             Assert.Equal(string.Empty, ping.GetMachineIdAndPartnerCode("Other"));
-            Assert.Contains("SetMachineIdAndPartnerCode", TodaysLog());
+            Assert.Contains("SetMachineIdAndPartnerCode", File.ReadAllText(TodaysLogFile()));
         }
 
         [Fact]

@@ -85,9 +85,10 @@ namespace BingHighLevelUI.Tests
             // Without the PC setting the failure is logged and nothing more is sent.
             Program.appSettings.Settings.Remove("PC");
             File.Delete("DispatchQueue.sent");
+            File.Delete(FrontEndTests.TodaysLogFile());
             new PingHighLevelUI().SendPing(3, true, true, false, true, false, false, null, null, null, false);
             Assert.Equal(string.Empty, Sent());
-            Assert.Contains("SendPing\tObject reference not set", FrontEndTests.TodaysLog());
+            Assert.Contains("SendPing\tObject reference not set", File.ReadAllText(FrontEndTests.TodaysLogFile()));
         }
     }
 }
