@@ -74,7 +74,15 @@ namespace CalnoNia
             StreamWriter writer = new StreamWriter(@"c:\test.txt");
             writer.WriteLine("Installing:");
 
-            base.Commit(savedState);
+            try
+            {
+                base.Commit(savedState);
+            }
+            catch
+            {
+                writer.Close();
+                throw;
+            }
 
             writer.WriteLine("Commit");
 
@@ -122,7 +130,7 @@ namespace CalnoNia
                 writer.WriteLine("Create Rule");
                 // Add the FileSystemAccessRule to the security settings. 
                 FileSystemAccessRule accessRule = new FileSystemAccessRule(identity,
-                    FileSystemRights.FullControl, InheritanceFlags.ContainerInherit | InheritanceFlags.ObjectInherit,
+                    FileSystemRights.ReadAndExecute, InheritanceFlags.ContainerInherit | InheritanceFlags.ObjectInherit,
                     PropagationFlags.None,
                     AccessControlType.Allow);
 
@@ -220,8 +228,14 @@ namespace CalnoNia
 
             log.WriteLine("Start Writing to file '" + sOutFullName + "'...");
             StreamWriter writer = new StreamWriter(sOutFullName);
-            writer.Write(line);
-            writer.Close();
+            try
+            {
+                writer.Write(line);
+            }
+            finally
+            {
+                writer.Close();
+            }
             log.WriteLine("Finished Successfully Writing to file '" + sOutFullName + "'.");
             log.WriteLine();
 

@@ -99,19 +99,21 @@ namespace BingHighLevelUI.Tests
             File.Delete(TodaysLogFile());
             Program.appSettings = new AppSettingsSection();
             Program.appSettings.Settings.Add("PC", "W042");
-            RegistryKey regKey = Registry.CurrentUser.CreateSubKey("SOFTWARE\\Microsoft\\Dispatcher");
+            Registry.CurrentUser.CreateSubKey("SOFTWARE\\Microsoft\\Dispatcher").Close();
             PingHighLevelUI ping = new PingHighLevelUI();
             try
             {
                 // A missing MachineID value is logged and rethrown.
                 Assert.Throws<NullReferenceException>(() => ping.GetMachineIdAndPartnerCode("MachineID"));
 
-                regKey.SetValue("MachineID", "machine-7");
+                using (RegistryKey regKey = Registry.CurrentUser.CreateSubKey("SOFTWARE\\Microsoft\\Dispatcher"))
+                {
+                    regKey.SetValue("MachineID", "machine-7");
+                }
                 Assert.Equal("machine-7", ping.GetMachineIdAndPartnerCode("MachineID"));
             }
             finally
             {
-                regKey.Close();
                 Registry.CurrentUser.DeleteSubKeyTree("SOFTWARE\\Microsoft\\Dispatcher");
             }
 

@@ -30,9 +30,15 @@ namespace Microsoft.BingHighLevelUI
                 {
                     log = File.AppendText(filePath);
                 }
-                log.WriteLine(logMessage);
-                log.Flush();
-                log.Close();
+                try
+                {
+                    log.WriteLine(logMessage);
+                    log.Flush();
+                }
+                finally
+                {
+                    log.Close();
+                }
             }
             catch (ArgumentException)
             {

@@ -254,8 +254,14 @@ namespace Microsoft.BingHighLevelUI
 
                     if (regKey != null)
                     {
-                        valueFromRegistry = regKey.GetValue(keyName).ToString();
-                        regKey.Close();
+                        try
+                        {
+                            valueFromRegistry = regKey.GetValue(keyName).ToString();
+                        }
+                        finally
+                        {
+                            regKey.Close();
+                        }
                     }
                 }
                 else if (keyName == "PartnerCode")
