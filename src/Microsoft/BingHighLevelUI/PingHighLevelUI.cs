@@ -54,7 +54,7 @@ namespace Microsoft.BingHighLevelUI
                 string pingMessage = string.Empty;
                 string operatingSystem = string.Empty;
                 string homePageValue = string.Empty;
-                string setHompage = string.Empty;
+                string setHomepage = string.Empty;
                 string setDefaultSearchEngine = string.Empty;
 
                 try
@@ -154,46 +154,46 @@ namespace Microsoft.BingHighLevelUI
                             // "0" give "IE1,GC0".
                             if (browsers.Contains("IE"))
                             {
-                                setHompage = "IE" + Program.offerValuePing["IEDHP"] + ",";
+                                setHomepage = "IE" + Program.offerValuePing["IEDHP"] + ",";
 
                                 setDefaultSearchEngine = "IE" + Program.offerValuePing["IEDSP"] + ",";
                             }
 
                             if (browsers.Contains("MF"))
                             {
-                                setHompage = setHompage + "MF" + Program.offerValuePing["MFDHP"] + ",";
+                                setHomepage = setHomepage + "MF" + Program.offerValuePing["MFDHP"] + ",";
 
                                 setDefaultSearchEngine = setDefaultSearchEngine + "MF" + Program.offerValuePing["MFDSP"] + ",";
                             }
 
                             if (browsers.Contains("ME"))
                             {
-                                setHompage = setHompage + "ME" + Program.offerValuePing["MEDHP"] + ",";
+                                setHomepage = setHomepage + "ME" + Program.offerValuePing["MEDHP"] + ",";
 
                                 setDefaultSearchEngine = setDefaultSearchEngine + "ME" + Program.offerValuePing["MEDSP"] + ",";
                             }
 
                             if (browsers.Contains("GC"))
                             {
-                                setHompage = setHompage + "GC" + Program.offerValuePing["GCDHP"];
+                                setHomepage = setHomepage + "GC" + Program.offerValuePing["GCDHP"];
 
                                 setDefaultSearchEngine = setDefaultSearchEngine + "GC" + Program.offerValuePing["GCDSP"];
                             }
                             else
                             {
-                                setHompage = setHompage.TrimEnd(',');
+                                setHomepage = setHomepage.TrimEnd(',');
 
                                 setDefaultSearchEngine = setDefaultSearchEngine.TrimEnd(',');
                             }
                         }
                         else
                         {
-                            setHompage = setDefaultSearchEngine = string.Empty;
+                            setHomepage = setDefaultSearchEngine = string.Empty;
                         }
                     }
                     catch (Exception ex)
                     {
-                        setHompage = setDefaultSearchEngine = string.Empty;
+                        setHomepage = setDefaultSearchEngine = string.Empty;
                         Logs.WriteLogFile("SendPing" + "\t" + ex.Message + "\t" + DateTime.Now.ToString("dd/MM/yy HH:mm:ss.fff", CultureInfo.InvariantCulture));
                     }
 
@@ -202,14 +202,14 @@ namespace Microsoft.BingHighLevelUI
 
                     // Two-letter prefixes mark pipe-separated fields. For example:
                     // "&TE=40&TV=isW000|pkCalnoNia|tm<market>|hd<flags>|sd<flags>|hp<homepage>|db<browser>|rt2|vr<version>|pt1".
-                    pingMessage = "&TE=" + TE.ToString(CultureInfo.InvariantCulture) + "&TV=is" + partnerCode + "|pk" + pk + "|tm" + globalizationUserLocation + "|hd" + setHompage + "|sd" + setDefaultSearchEngine + "|hp" + homePageValue + "|db" + Program.defaultBrowser + "|rt" + this.resultType.ToString(CultureInfo.InvariantCulture) + "|vr" + version + "|pt" + this.pingType.ToString(CultureInfo.InvariantCulture);
+                    pingMessage = "&TE=" + TE.ToString(CultureInfo.InvariantCulture) + "&TV=is" + partnerCode + "|pk" + pk + "|tm" + globalizationUserLocation + "|hd" + setHomepage + "|sd" + setDefaultSearchEngine + "|hp" + homePageValue + "|db" + Program.defaultBrowser + "|rt" + this.resultType.ToString(CultureInfo.InvariantCulture) + "|vr" + version + "|pt" + this.pingType.ToString(CultureInfo.InvariantCulture);
 
                     // The message is pushed and saved only when initialization succeeds. Dispatch
                     // is requested either way.
-                    if (InitializeDispatchQueue(Program.queueuObj))
+                    if (InitializeDispatchQueue(Program.queueObj))
                     {
-                        PushToDispatchQueue(Program.queueuObj, pingMessage);
-                        SaveDispatchQueue(Program.queueuObj);
+                        PushToDispatchQueue(Program.queueObj, pingMessage);
+                        SaveDispatchQueue(Program.queueObj);
                     }
 
                     DispatchQueueData("CalnoNia");
@@ -218,7 +218,7 @@ namespace Microsoft.BingHighLevelUI
                     // entries are left in place.
                     if (this.resultType == 1 || this.resultType == 3 || this.resultType == 6)
                     {
-                        ClearDispatchQueue(Program.queueuObj);
+                        ClearDispatchQueue(Program.queueObj);
                     }
                 }
                 catch (WebException ex)

@@ -24,7 +24,7 @@ namespace Microsoft.BingHighLevelUI
 
         public static string defaultBrowser;
 
-        public static IntPtr queueuObj = IntPtr.Zero;
+        public static IntPtr queueObj = IntPtr.Zero;
 
         [STAThread]
         private static void Main()
