@@ -58,10 +58,10 @@ namespace Microsoft.BingHighLevelUI
 
         public static String AlreadyInstalledError { get; set; }
 
-        public static String MSIInstallionFailedError { get; set; }
+        public static String MSIInstallationFailedError { get; set; }
 
         // AppError
-        public static String TxtOpps { get; set; }
+        public static String TxtOops { get; set; }
 
         public static String BtnLetMeCheck { get; set; }
 
@@ -104,7 +104,6 @@ namespace Microsoft.BingHighLevelUI
                 MSAPrivacyPolicyNoDefaultsSet = new List<String>();
 
                 var json = JObject.Parse(File.ReadAllText(AppDomain.CurrentDomain.BaseDirectory + "BWCUI.json"));
-                String appaData = AppDomain.CurrentDomain.BaseDirectory;
 
                 if (!string.IsNullOrEmpty(marketID))
                 {
@@ -163,8 +162,8 @@ namespace Microsoft.BingHighLevelUI
                     TxtProgress = json[marketID]["txtProgress"].ToString();
                     TxtProgressSpeedInfo = json[marketID]["txtProgressSpeedInfo"].ToString();
                     // The JSON key names do not always match the property names
-                    // ("txtProgressBarCompletetion" here, "txtOops" below). Renaming a property
-                    // must not change the key.
+                    // ("txtProgressBarCompletetion" here, "msiInstallionFailedError" below).
+                    // Renaming a property must not change the key.
                     TxtProgressCompleted = json[marketID]["txtProgressBarCompletetion"].ToString();
                     TxtFinishInstall = json[marketID]["txtFinishInstall"].ToString();
                     TxtDirectToNewBrowser = json[marketID]["txtDirectToNewBrowser"].ToString();
@@ -172,12 +171,12 @@ namespace Microsoft.BingHighLevelUI
                     OsError = json[marketID]["osError"].ToString();
                     InstanceError = json[marketID]["instanceError"].ToString();
                     AlreadyInstalledError = json[marketID]["alreadyInstalledError"].ToString();
-                    MSIInstallionFailedError = json[marketID]["msiInstallionFailedError"].ToString();
+                    MSIInstallationFailedError = json[marketID]["msiInstallionFailedError"].ToString();
                     BtnClose = json[marketID]["btnClose"].ToString();
                     // The "type" value must convert to an int. The invariant culture keeps the
                     // conversion independent of the user's locale.
                     UiType = Convert.ToInt32(json[marketID]["type"], CultureInfo.InvariantCulture);
-                    TxtOpps = json[marketID]["txtOops"].ToString();
+                    TxtOops = json[marketID]["txtOops"].ToString();
                     BtnLetMeCheck = json[marketID]["btnLetMeCheck"].ToString();
                     BtnGotIt = json[marketID]["btnGotIt"].ToString();
                     TxtTryAgain = json[marketID]["txtTryAgain"].ToString();

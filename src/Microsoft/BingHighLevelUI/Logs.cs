@@ -15,13 +15,13 @@ namespace Microsoft.BingHighLevelUI
         {
             try
             {
-                string appaData = AppDomain.CurrentDomain.BaseDirectory;
-                if (!Directory.Exists(appaData + @"\Log\"))
+                string baseDirectory = AppDomain.CurrentDomain.BaseDirectory;
+                if (!Directory.Exists(baseDirectory + @"\Log\"))
                 {
-                    Directory.CreateDirectory(appaData + @"\Log\");
+                    Directory.CreateDirectory(baseDirectory + @"\Log\");
                 }
                 StreamWriter log;
-                string filePath = appaData + @"\Log\" + "BingWallPaper_Log_" + DateTime.Now.ToString("ddMMyy", CultureInfo.InvariantCulture) + ".log";
+                string filePath = baseDirectory + @"\Log\" + "BingWallPaper_Log_" + DateTime.Now.ToString("ddMMyy", CultureInfo.InvariantCulture) + ".log";
                 if (!File.Exists(filePath))
                 {
                     log = new StreamWriter(filePath);
