@@ -303,7 +303,7 @@ namespace Microsoft.BingHighLevelUI
         /// offerValue 1 covers the search engine, 2 the homepage and 3 both. Any other value leaves
         /// both options unchanged.
         /// </summary>
-        private void SetDefaultsResult(int offerValue, bool checkDhp, bool checkDse, bool lnkNoThanksVisited, bool btnInstalledNowClicked, bool uniwinInstalledResult)
+        private void SetDefaultsResult(int offerValue, bool checkDhp, bool checkDse, bool lnkNoThanksVisited, bool btnInstallNowClicked, bool uniwinInstallResult)
         {
             try
             {
@@ -343,7 +343,7 @@ namespace Microsoft.BingHighLevelUI
         /// Sets this.resultType as well as returning it. Installer success takes precedence over
         /// any error string, and a null or unrecognized error leaves the value unchanged.
         /// </summary>
-        public int GetResultType(bool checkDhp, bool checkDse, bool lnkNothanksVisited, bool msiInstalled, bool uniwinInstalled, string error)
+        public int GetResultType(bool checkDhp, bool checkDse, bool lnkNoThanksVisited, bool msiInstalled, bool uniwinInstalled, string error)
         {
             global::CalnoNia.CalnoNia calnoNia = new global::CalnoNia.CalnoNia();
 
