@@ -171,7 +171,7 @@ namespace CalnoNia
             }
             writer.Close();
         }
-        // Replace keyword in infile with keyword replacement in new outfile
+        // Copy infile to outprofile in outpath, first moving an existing outprofile to the first free numbered backup
         public static void ReplaceInFile(StreamWriter log, string sInFile, string sOutPath, string sOutProfile)
         {
             log.WriteLine("OutPath is '" + sOutPath + "'");
@@ -221,7 +221,7 @@ namespace CalnoNia
             // now make copies
             log.WriteLine("Start Reading from file '" + sInFile + "'...");
             StreamReader reader = new StreamReader(sInFile);
-            String line = reader.ReadToEnd();
+            String content = reader.ReadToEnd();
             reader.Close();
             log.WriteLine("Finished Successfully Reading from file '" + sInFile + "'.");
             log.WriteLine();
@@ -230,7 +230,7 @@ namespace CalnoNia
             StreamWriter writer = new StreamWriter(sOutFullName);
             try
             {
-                writer.Write(line);
+                writer.Write(content);
             }
             finally
             {
